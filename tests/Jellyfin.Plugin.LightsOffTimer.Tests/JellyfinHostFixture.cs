@@ -66,6 +66,7 @@ public sealed class JellyfinHostFixture : WebApplicationFactory<Program>
     {
         _webhook.Close();
         base.Dispose(disposing);
+        Directory.Delete(DataDir, true);
     }
 
     private static int FreePort()
