@@ -66,7 +66,10 @@ public sealed class JellyfinHostFixture : WebApplicationFactory<Program>
     {
         _webhook.Close();
         base.Dispose(disposing);
-        Directory.Delete(DataDir, true);
+        if (Directory.Exists(DataDir))
+        {
+            Directory.Delete(DataDir, true);
+        }
     }
 
     private static int FreePort()
