@@ -1,3 +1,4 @@
+using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -67,7 +68,7 @@ public class ScriptInjectionStartupFilter : IStartupFilter
                         return;
                     }
 
-                    string html = System.Text.Encoding.UTF8.GetString(buffer.ToArray());
+                    string html = Encoding.UTF8.GetString(buffer.ToArray());
                     // Skipping pages that already reference the script keeps the tag from being
                     // injected twice. The tag goes before the last </body>, or at the end if there
                     // is none.
@@ -77,7 +78,7 @@ public class ScriptInjectionStartupFilter : IStartupFilter
                         html = i >= 0 ? html.Insert(i, Tag) : html + Tag;
                     }
 
-                    byte[] bytes = System.Text.Encoding.UTF8.GetBytes(html);
+                    byte[] bytes = Encoding.UTF8.GetBytes(html);
                     // The body has grown, so its length is set again. The old ETag described the
                     // unmodified file, and no-cache makes the browser revalidate.
                     ctx.Response.ContentLength = bytes.Length;

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Session;
+using MediaBrowser.Model.Session;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -207,9 +208,9 @@ public sealed class TimerManager : IHostedService, IDisposable
         try
         {
             // The same session id is passed as both the controlling session and the target.
-            await _sessions.SendPlaystateCommand(sessionId, sessionId, new MediaBrowser.Model.Session.PlaystateRequest
+            await _sessions.SendPlaystateCommand(sessionId, sessionId, new PlaystateRequest
             {
-                Command = MediaBrowser.Model.Session.PlaystateCommand.Stop
+                Command = PlaystateCommand.Stop
             }, CancellationToken.None).ConfigureAwait(false);
         }
         catch (Exception ex)
